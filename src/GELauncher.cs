@@ -324,7 +324,7 @@ class GELauncher : Form
             StreamWriter log = new StreamWriter(logPath);
             log.AutoFlush = true;
             // Output and error callbacks arrive on pool threads, possibly at the same time. The
-            // lock serialises writes and keeps them off the writer once Exited has closed it.
+            // lock serialises writes.
             object logLock = new object();
             log.WriteLine("[launcher] " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
                 + " steam overlay in launcher: " + (SteamOverlayLoaded() ? "yes" : "no")
@@ -340,6 +340,9 @@ class GELauncher : Form
             proc.OutputDataReceived += pump;
             proc.ErrorDataReceived += pump;
             proc.Exited += delegate {
+                // Exited can come before the last output callbacks. WaitForExit() returns once both
+                // streams have reached their end, so no line is written after the log is closed.
+                proc.WaitForExit();
                 int code = proc.ExitCode;
                 try {
                     lock (logLock) {
