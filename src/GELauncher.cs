@@ -429,8 +429,10 @@ class GELauncher : Form
     }
 
     [STAThread]
-    static void Main()
+    static void Main(string[] args)
     {
+        // A game client passes the launch options as arguments; the first names the probed backend.
+        if (args.Length > 0) SteamBlockedBackend = args[0];
         Application.EnableVisualStyles();
         Application.Run(new GELauncher());
     }
