@@ -73,22 +73,22 @@ class CalibResultForm : Form
         g.SmoothingMode = SmoothingMode.AntiAlias;
 
         int cx = 140, cy = 140;      // panel is 280×280
-        float radius = 120f;         // pixels at N64 scale 85
+        float radius = 120f;         // pixels at N64 scale 85, or at a larger reading
 
         // Draw scale follows the measurement, so an over-sensitive stick
         // is shown fully rather than clipped at a fixed size.
-        float maxMag = 1f;
-        // Takes the largest single axis over all eight points. Starting at 1 keeps the division
-        // below finite when every reading is 0.
+        float maxMag = 85f * 256f;
+        // Takes the largest single axis over all eight points. Starting at the ideal's 85 units
+        // (256 raw per unit) keeps a weaker stick inside the octagon, at the same scale.
         for (int i = 0; i < 8; i++)
         {
             float m = Math.Max(Math.Abs(vx[i]), Math.Abs(vy[i]));
             if (m > maxMag) maxMag = m;
         }
-        // The largest reading lands on the 120 px radius, e.g. a max of 21760 gives 120/21760 ≈
-        // 0.0055 px per unit.
+        // The larger of 85 units and the largest reading lands on the 120 px radius, e.g. a max of
+        // 21760 gives 120/21760 ≈ 0.0055 px per unit. The ideal is drawn at the same scale.
         float ptsPerPixel = radius / maxMag;       // pixels per measurement unit
-        float idealPerPixel = radius / 85f;
+        float idealPerPixel = ptsPerPixel * 256f;
 
         using (Pen axis = new Pen(Color.FromArgb(70, 70, 70)))
         {

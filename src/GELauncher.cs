@@ -366,7 +366,8 @@ class GELauncher : Form
                     }
                 }));
             };
-            proc.Start();
+            // A failed start leaves no Exited to close the log, so it is closed here.
+            try { proc.Start(); } catch { log.Close(); throw; }
             // Reading must begin after Start. Without it the redirected pipes fill up and ge.exe
             // can block on writes.
             proc.BeginOutputReadLine();
