@@ -21,12 +21,11 @@ static class KeyMap
         for (Keys k = Keys.A; k <= Keys.Z; k++) m[k] = k.ToString();
         for (int i = 0; i <= 9; i++)
         {
-            // 48 and 96 are Keys.D0 and Keys.NumPad0.
-            m[(Keys)(48 + i)] = i.ToString();
-            m[(Keys)(96 + i)] = "Keypad " + i;
+            m[Keys.D0 + i] = i.ToString();
+            m[Keys.NumPad0 + i] = "Keypad " + i;
         }
-        // 112 is Keys.F1, and F1 to F12 are contiguous.
-        for (int i = 1; i <= 12; i++) m[(Keys)(112 + i - 1)] = "F" + i;
+        // F1 to F12 are contiguous.
+        for (int i = 1; i <= 12; i++) m[Keys.F1 + i - 1] = "F" + i;
         // These strings are what CaptureForm hands back as Result, so a changed spelling changes
         // the binding produced.
         m[Keys.Up] = "Up";
