@@ -87,28 +87,28 @@ class CalibResultForm : Form
         }
         // The larger of 85 units and the largest reading lands on the 120 px radius, e.g. a max of
         // 21760 gives 120/21760 ≈ 0.0055 px per unit. The ideal is drawn at the same scale.
-        float ptsPerPixel = radius / maxMag;       // pixels per measurement unit
-        float idealPerPixel = ptsPerPixel * 256f;
+        float pixelsPerUnit = radius / maxMag;     // pixels per measurement unit
+        float pixelsPerIdealUnit = pixelsPerUnit * 256f;
 
         using (Pen axis = new Pen(Color.FromArgb(70, 70, 70)))
         {
-            g.DrawLine(axis, cx - (int)radius, cy, cx + (int)radius, cy);
-            g.DrawLine(axis, cx, cy - (int)radius, cx, cy + (int)radius);
+            g.DrawLine(axis, cx - radius, cy, cx + radius, cy);
+            g.DrawLine(axis, cx, cy - radius, cx, cy + radius);
         }
 
         // Ideal uses y-up, so y is subtracted to reach screen y. The order E…SE goes round the
         // circle, so DrawPolygon joins neighbouring directions.
         PointF[] ideal = new PointF[8];
         for (int i = 0; i < 8; i++)
-            ideal[i] = new PointF(cx + Ideal[i, 0] * idealPerPixel,
-                                  cy - Ideal[i, 1] * idealPerPixel);
+            ideal[i] = new PointF(cx + Ideal[i, 0] * pixelsPerIdealUnit,
+                                  cy - Ideal[i, 1] * pixelsPerIdealUnit);
         using (Pen p = new Pen(Color.FromArgb(130, 130, 130)) { DashStyle = DashStyle.Dash })
             g.DrawPolygon(p, ideal);
 
         PointF[] got = new PointF[8];
         for (int i = 0; i < 8; i++)
-            got[i] = new PointF(cx + vx[i] * ptsPerPixel,
-                                cy + vy[i] * ptsPerPixel);   // measured y already points down, like screen y
+            got[i] = new PointF(cx + vx[i] * pixelsPerUnit,
+                                cy + vy[i] * pixelsPerUnit);   // measured y already points down, like screen y
         using (Pen p = new Pen(Color.LimeGreen, 2f))
             g.DrawPolygon(p, got);
 
