@@ -72,19 +72,19 @@ class GELauncher : Form
 
         Label labT = new Label { Text = "Test pos", Location = new Point(12, 238), AutoSize = true };
         testpos = new TextBox { Location = new Point(90, 235), Width = 178 };
-        ToolTip tipT = new ToolTip();
-        tipT.SetToolTip(testpos, "Spawn Bond at x,y,z[,heading 0-360[,pitch]] (GE_SPAWNXYZ). Empty = normal spawn.");
+        ToolTip tips = new ToolTip();
+        tips.SetToolTip(testpos, "Spawn Bond at x,y,z[,heading 0-360[,pitch]] (GE_SPAWNXYZ). Empty = normal spawn.");
 
         Label labDemo = new Label { Text = "Demo", Location = new Point(12, 267), AutoSize = true };
         demo = new ComboBox { Location = new Point(90, 264), Width = 178,
                               DropDownStyle = ComboBoxStyle.DropDownList };
         demo.Items.AddRange(Demos);
         demo.SelectedIndex = 0;
-        tipT.SetToolTip(demo, "Play an attract-mode recording immediately (GE_DEMO). Overrides mission/cheats.");
+        tips.SetToolTip(demo, "Play an attract-mode recording immediately (GE_DEMO). Overrides mission/cheats.");
 
         Label labX = new Label { Text = "Extra env", Location = new Point(12, 296), AutoSize = true };
         extraenv = new TextBox { Location = new Point(90, 293), Width = 178 };
-        tipT.SetToolTip(extraenv, "Extra environment variables for ge.exe, space-separated KEY=VALUE, e.g. GE_BLOCKDBG=1 GE_CLIPDBG=1 GE_ROM=<path to a .z64>. Applied last.");
+        tips.SetToolTip(extraenv, "Extra environment variables for ge.exe, space-separated KEY=VALUE, e.g. GE_BLOCKDBG=1 GE_CLIPDBG=1 GE_ROM=<path to a .z64>. Applied last.");
 
         // Replaces the earlier 218 height, since the controls reach down to y 396.
         ClientSize = new Size(280, 418);
@@ -104,7 +104,7 @@ class GELauncher : Form
 
         romstatus = new Label { Text = "", Location = new Point(12, 362), AutoSize = true,
                                 ForeColor = Color.DimGray, MaximumSize = new Size(260, 0) };
-        tipT.SetToolTip(romstatus, "The game reads all its data from your own GoldenEye 007 (U) cart image. Put the .z64/.v64/.n64 in the Data folder next to ge.exe, or set [data] rom=<path> in ge.ini, or drop the file onto ge.exe.");
+        tips.SetToolTip(romstatus, "The game reads all its data from your own GoldenEye 007 (U) cart image. Put the .z64/.v64/.n64 in the Data folder next to ge.exe, or set [data] rom=<path> in ge.ini, or drop the file onto ge.exe.");
 
         status = new Label { Text = "", Location = new Point(12, 396), AutoSize = true, ForeColor = Color.DimGray };
         RefreshRomStatus();
@@ -119,7 +119,7 @@ class GELauncher : Form
             // within 2 s, the thread ends with it.
             new System.Threading.Thread(delegate() {
                 System.Threading.Thread.Sleep(2000);
-                try { System.Diagnostics.Process.GetCurrentProcess().Kill(); } catch { }
+                try { Process.GetCurrentProcess().Kill(); } catch { }
             }) { IsBackground = true }.Start();
         };
     }
@@ -159,13 +159,13 @@ class GELauncher : Form
         how = null;
         string ini = Path.Combine(dir, "ge.ini");
         if (File.Exists(ini)) {
-            bool sec = false;
+            bool inData = false;
             foreach (string line in File.ReadAllLines(ini)) {
                 string t = line.Trim();
                 // Every section header resets the flag, so only lines after a "[data]" header and
                 // before the next header are read.
-                if (t.StartsWith("[")) { sec = t.StartsWith("[data]"); continue; }
-                if (!sec || t.StartsWith(";") || t.StartsWith("#")) continue;
+                if (t.StartsWith("[")) { inData = t.StartsWith("[data]"); continue; }
+                if (!inData || t.StartsWith(";") || t.StartsWith("#")) continue;
                 int eq = t.IndexOf('=');
                 // The key must be exactly "rom", and the match is case-sensitive. Any other key in
                 // [data] is skipped.
@@ -216,8 +216,8 @@ class GELauncher : Form
 
     public static string FindGe(string dir)
     {
-        string one = Path.Combine(dir, "ge.exe");
-        if (File.Exists(one)) return one;
+        string exe = Path.Combine(dir, "ge.exe");
+        if (File.Exists(exe)) return exe;
         // Falls back to an extensionless "ge". The caller still checks that this path exists.
         return Path.Combine(dir, "ge");
     }

@@ -100,11 +100,11 @@ class OptionsForm : Form
     static int FindKey(List<string> lines, string section, string key, out int end)
     {
         end = -1;
-        bool sec = false;
+        bool inSection = false;
         for (int i = 0; i < lines.Count; i++) {
             string t = lines[i].Trim();
-            if (t.StartsWith("[")) { sec = t.StartsWith("[" + section + "]"); if (sec) end = i + 1; continue; }
-            if (!sec || t.Length == 0) continue;
+            if (t.StartsWith("[")) { inSection = t.StartsWith("[" + section + "]"); if (inSection) end = i + 1; continue; }
+            if (!inSection || t.Length == 0) continue;
             end = i + 1;
             int eq = t.IndexOf('=');
             if (t.StartsWith(";") || t.StartsWith("#") || eq < 0) continue;
